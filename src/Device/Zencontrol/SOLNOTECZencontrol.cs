@@ -65,7 +65,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     /// <summary>
     /// Returns a copy sorted by Address, so callers can iterate it without holding _lightsLock.
     /// </summary>
-    public List<ZencontrolLight> Lights { get { lock (_lightsLock) { return _lights.Values.OrderBy(b => b.Address).ToList(); } } }
+    public List<ZencontrolLight> Lights { get { lock (_lightsLock) { return _lights.Values.OrderBy(b => b.GearAddress).ToList(); } } }
 
     public override void Dispose()
     {
@@ -354,14 +354,14 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
                 added = true;
             }
         }
-        bool changed = light.agb(name);
-        if (light.ecs(features)) changed = true;
+        bool changed = light.setName(name);
+        if (light.setType(features)) changed = true;
         // A level of 255 or -1 leaves the stored level alone.
         if (level >= 0 && level <= 254)
         {
-            if (light.ecr(ZencontrolFrame.percent(level))) changed = true;
+            if (light.setLevelPercent(ZencontrolFrame.percent(level))) changed = true;
         }
-        if (light.agb(true)) changed = true;
+        if (light.setAvailable(true)) changed = true;
         // A new light raises only onAdd. An existing one raises onUpdate only if something
         // changed.
         if (added) onAdd?.Invoke(light);
@@ -398,7 +398,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(aj.jp(334040484));
         _connected = false;
         // Raises onUpdate only for lights whose flag actually changed.
-        foreach (ZencontrolLight light in Lights) if (light.agb(false)) onUpdate?.Invoke(light);
+        foreach (ZencontrolLight light in Lights) if (light.setAvailable(false)) onUpdate?.Invoke(light);
     }
 
     public void setLevel(int address, int percent, long fadeMs)
@@ -535,9 +535,9 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(string.Format(aj.jp(334039964), address, percent));
         ZencontrolLight light;
         lock (_lightsLock) if (!_lights.TryGetValue(address, out light!)) return;
-        bool online = _connected && light.agb(true);
+        bool online = _connected && light.setAvailable(true);
         // Also raises onUpdate when the light comes back online with an unchanged level.
-        if (light.ecr(percent) || online) onUpdate?.Invoke(light);
+        if (light.setLevelPercent(percent) || online) onUpdate?.Invoke(light);
     }
 
     private void pollingFailed(string action, System.Exception er) => onException?.Invoke(action, er);

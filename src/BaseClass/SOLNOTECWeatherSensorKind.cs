@@ -1,0 +1,9 @@
+namespace SOLNOTEC.BaseClass;
+
+public enum SOLNOTECWeatherSensorKind
+{
+    Temperature,
+    Humidity,
+    Value,
+    Rain
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace SOLNOTEC.Support;
+
+/// <summary>
+/// Hands each logged message to displayMessage while started, and drops it while stopped.
+/// </summary>
+public class SOLNOTECLogger
+{
+    public Action<string>? displayMessage;
+    private volatile bool _started;
+
+    public void Start() => _started = true;
+
+    public void Stop() => _started = false;
+
+    public void Log(string message)
+    {
+        if (_started) displayMessage?.Invoke(message);
+    }
+}
