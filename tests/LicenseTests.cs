@@ -88,7 +88,7 @@ public class LicenseTests
         Console.SetOut(console);
         try
         {
-            using SOLNOTECDebugSwitch flagged = new(library, "Zencontrol", false);
+            SOLNOTECDebugSwitch flagged = new(library, "Zencontrol", false);
             List<bool> changes = new();
             flagged.onChanged = changes.Add;
             flagged.Start();
@@ -96,6 +96,8 @@ public class LicenseTests
             SOLNOTECLicenseFiles.writeFlag("dev", "Zencontrol");
             for (int i = 0; i < 100 && changes.Count == 0; i++) Thread.Sleep(50);
             flagged.Log("after");
+            flagged.Dispose();
+            SOLNOTECLicenseFiles.delete("dev", "Zencontrol");
             using SOLNOTECDebugSwitch caused = new(library, "Other", false) { alsoOn = () => true };
             caused.Start();
             Assert.True(caused.isOn);
