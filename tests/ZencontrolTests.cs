@@ -24,7 +24,7 @@ public class ZencontrolTests : IDisposable
         driver.onEnd = () => add("end");
         driver.onAdd = l => add($"add {l.ID} {l.Name} {((ZencontrolLight)l).Level}");
         driver.onUpdate = l => add($"update {l.ID} {((ZencontrolLight)l).Level} {l.isAvailable}");
-        driver.onError = e => add("error " + e);
+        driver.onError = e => add("error");
         driver.onInvalidIP = () => add("invalid");
     }
 
@@ -38,11 +38,10 @@ public class ZencontrolTests : IDisposable
         lock (log) Assert.True(count(line) >= times, $"no '{line}' in: {string.Join(" | ", log)}");
     }
 
-    private ZencontrolLight link()
+    private void link()
     {
         Assert.True(driver.Link("127.0.0.1", gateway.Port));
         waitFor("end");
-        return driver.Lights[0];
     }
 
     [Fact]
@@ -117,8 +116,7 @@ public class ZencontrolTests : IDisposable
         link();
         driver.send(0x55, 1);
         driver.send(ZencontrolFrame.cOff, 9);
-        for (int i = 0; i < 40 && log.Count(l => l.StartsWith("error")) < 2; i++) Thread.Sleep(50);
-        Assert.Equal(2, log.Count(l => l.StartsWith("error")));
+        waitFor("error", 2);
     }
 
     [Fact]

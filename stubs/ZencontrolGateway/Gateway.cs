@@ -76,10 +76,7 @@ public class Gateway : IDisposable
                 byte[] map = new byte[8];
                 foreach (int a in Gear.Keys) map[a / 8] |= (byte)(1 << (a % 8));
                 return reply(0xA1, seq, map);
-        }
-        if (g == null) return reply(0xA3, seq, cmd is 0xAC or 0x03 or 0xAA or 0xA2 or 0xB4 or 0xA9 ? (byte)0xB8 : (byte)0x04);
-        switch (cmd)
-        {
+            case 0xAC or 0x03 or 0xAA or 0xA2 or 0xB4 or 0xA9 when g == null: return reply(0xA3, seq, 0xB8);
             case 0xAC: return reply(0xA1, seq, BitConverter.GetBytes(g.Type));
             case 0x03: return reply(0xA1, seq, Encoding.UTF8.GetBytes(g.Label));
             case 0xAA: return reply(0xA1, seq, (byte)g.Arc);
