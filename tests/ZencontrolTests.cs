@@ -91,6 +91,10 @@ public class ZencontrolTests : IDisposable
         // setOn goes back to the last level the light was on at.
         Assert.Equal(ZencontrolFrame.arc(25), gateway.Gear[1].Arc);
         Assert.Equal(0, gateway.Gear[2].Arc);
+        // Without a fade the level is set at once, at the arc asked for.
+        driver.setLevel(7, 30, -1);
+        Thread.Sleep(500);
+        Assert.Equal(ZencontrolFrame.arc(30), gateway.Gear[7].Arc);
     }
 
     [Fact]

@@ -133,6 +133,7 @@ namespace SOLNOTEC.License
 
                 isOn = on;
                 if (on) StartLogging();
+                else Logger.Stop();
             }
 
             onChanged?.Invoke(on);

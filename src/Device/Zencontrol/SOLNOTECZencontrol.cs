@@ -408,7 +408,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         int fade = ZencontrolFrame.fadeSeconds(fadeMs);
         System.Func<byte, byte[]> packet;
         if (fadeMs >= 0) packet = s => ZencontrolFrame.customFade(s, address, arc, fade);
-        else if (arc > 0) packet = s => ZencontrolFrame.arcLevel(s, address, 254);
+        else if (arc > 0) packet = s => ZencontrolFrame.arcLevel(s, address, arc);
         else packet = s => ZencontrolFrame.request(s, 169, address, 0, 0, 0);
         // The command queue holds 1000 actions. Past that, the level change is dropped with only a
         // console message.
