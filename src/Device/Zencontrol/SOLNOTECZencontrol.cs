@@ -233,7 +233,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             // early on no reply, a refusal or a Link call.
             while (current())
             {
-                ZencontrolFrame? reply = sendRequest(ZencontrolFrame.event_enable);
+                ZencontrolFrame? reply = sendRequest(ZencontrolFrame.enableEvents);
                 if (reply == null) return;
                 if (reply.isOK) break;
                 if (checkRefused(reply)) return;
@@ -245,9 +245,9 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
 
             if (!current()) return;
             // Any answer here also clears _refused and updates Version.
-            applyVersion(sendRequest(ZencontrolFrame.reset));
-            ZencontrolFrame? ping = sendRequest(ZencontrolFrame.ping);
-            if (ping != null && ping.isAnswer) setLabel(ZencontrolFrame.text(ping.Data));
+            applyVersion(sendRequest(ZencontrolFrame.queryVersion));
+            ZencontrolFrame? controllerLabel = sendRequest(ZencontrolFrame.queryControllerLabel);
+            if (controllerLabel != null && controllerLabel.isAnswer) setLabel(ZencontrolFrame.text(controllerLabel.Data));
             applyStartFlags();
             discover(current);
         }
@@ -259,13 +259,13 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     private void applyStartFlags()
     {
         onConsole?.Invoke(aj.jp(334040862));
-        ZencontrolFrame? reply = sendRequest(ZencontrolFrame.dali_system);
+        ZencontrolFrame? reply = sendRequest(ZencontrolFrame.queryEventState);
         if (reply == null || !reply.isAnswer || reply.Data.Length == 0) return;
         byte status = reply.Data[0];
         // Keeps bits 0x02 and 0x40 of the status and forces bit 0. For example, 0xC3 gives 0x43
         // and 0x00 gives 0x01.
         byte arguments = (byte)((status & 0x42) | 0x01);
-        ZencontrolFrame? result = sendRequest(seq => ZencontrolFrame._dali_start_flags(seq, arguments));
+        ZencontrolFrame? result = sendRequest(seq => ZencontrolFrame.setEventFlags(seq, arguments));
         onConsole?.Invoke(string.Format(aj.jp(334040929), status, arguments, result));
     }
 
@@ -275,7 +275,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     private void discover(System.Func<bool> current)
     {
         onConsole?.Invoke(aj.jp(334041001));
-        ZencontrolFrame? found = sendRequest(ZencontrolFrame.dali_search);
+        ZencontrolFrame? found = sendRequest(ZencontrolFrame.queryGearAddresses);
         // No reply or a refusal returns before onBegin, so neither onBegin nor onEnd fires.
         if (found == null || checkRefused(found)) return;
         List<int> addresses = found.isAnswer ? ZencontrolFrame.addresses(found.Data) : new();
@@ -286,14 +286,14 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             foreach (int address in addresses)
             {
                 if (!current()) return;
-                ZencontrolFrame? gear = sendRequest(seq => ZencontrolFrame._dali_query_colour_features(seq, address));
+                ZencontrolFrame? gear = sendRequest(seq => ZencontrolFrame.queryGearType(seq, address));
                 if (gear == null) continue;
                 uint features = gear.isAnswer ? ZencontrolFrame.gearType(gear.Data) : 0;
                 // Skips an address whose features are 0 or exactly 2.
                 if ((features & 0xFFFFFFFDu) == 0) continue;
-                ZencontrolFrame? group = sendRequest(seq => ZencontrolFrame._dali_query_group(seq, address));
-                string name = group != null && group.isAnswer ? ZencontrolFrame.text(group.Data) : string.Empty;
-                ZencontrolFrame? level = sendRequest(seq => ZencontrolFrame._dali_query_level(seq, address));
+                ZencontrolFrame? deviceLabel = sendRequest(seq => ZencontrolFrame.queryDeviceLabel(seq, address));
+                string name = deviceLabel != null && deviceLabel.isAnswer ? ZencontrolFrame.text(deviceLabel.Data) : string.Empty;
+                ZencontrolFrame? level = sendRequest(seq => ZencontrolFrame.queryLevel(seq, address));
                 // -1 marks an unread level, which addOrUpdate then leaves unchanged.
                 int arcLevel = level != null && level.isAnswer && level.Data.Length > 0 ? level.Data[0] : -1;
                 addOrUpdate(address, features, name, arcLevel);
@@ -389,7 +389,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(string.Format(aj.jp(334040388), address));
         // Removed before the query, so a request made during it queues a fresh read.
         lock (_levelReads) _levelReads.Remove(address);
-        ZencontrolFrame? reply = sendRequest(seq => ZencontrolFrame._dali_query_level(seq, address));
+        ZencontrolFrame? reply = sendRequest(seq => ZencontrolFrame.queryLevel(seq, address));
         if (reply != null && reply.isAnswer && reply.Data.Length > 0 && reply.Data[0] <= 254) adg(address, ZencontrolFrame.percent(reply.Data[0]));
     }
 

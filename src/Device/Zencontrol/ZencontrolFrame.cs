@@ -162,25 +162,25 @@ namespace SOLNOTEC.Device.Zencontrol
         // Requests the driver sends while it links, discovers and polls.
         public static byte[] connect(byte seq) { return request(seq, cVersion); }
 
-        public static byte[] reset(byte seq) { return request(seq, cVersion); }
+        public static byte[] queryVersion(byte seq) { return request(seq, cVersion); }
 
         public static byte[] status(byte seq) { return request(seq, cEventState); }
 
-        public static byte[] dali_system(byte seq) { return request(seq, cEventState); }
+        public static byte[] queryEventState(byte seq) { return request(seq, cEventState); }
 
-        public static byte[] event_enable(byte seq) { return request(seq, cEventEmit, mEnabled); }
+        public static byte[] enableEvents(byte seq) { return request(seq, cEventEmit, mEnabled); }
 
-        public static byte[] _dali_start_flags(byte seq, byte flags) { return request(seq, cEventEmit, flags); }
+        public static byte[] setEventFlags(byte seq, byte flags) { return request(seq, cEventEmit, flags); }
 
-        public static byte[] ping(byte seq) { return request(seq, cControllerLabel); }
+        public static byte[] queryControllerLabel(byte seq) { return request(seq, cControllerLabel); }
 
-        public static byte[] dali_search(byte seq) { return request(seq, cGearAddresses); }
+        public static byte[] queryGearAddresses(byte seq) { return request(seq, cGearAddresses); }
 
-        public static byte[] _dali_query_colour_features(byte seq, int address) { return request(seq, cGearType, address); }
+        public static byte[] queryGearType(byte seq, int address) { return request(seq, cGearType, address); }
 
-        public static byte[] _dali_query_group(byte seq, int address) { return request(seq, cDeviceLabel, address); }
+        public static byte[] queryDeviceLabel(byte seq, int address) { return request(seq, cDeviceLabel, address); }
 
-        public static byte[] _dali_query_level(byte seq, int address) { return request(seq, cQueryLevel, address); }
+        public static byte[] queryLevel(byte seq, int address) { return request(seq, cQueryLevel, address); }
 
         public static byte checksum(byte[] bytes, int count)
         {
