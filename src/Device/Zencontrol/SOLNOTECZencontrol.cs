@@ -10,7 +10,7 @@ namespace SOLNOTEC.Device.Zencontrol;
 
 public class SOLNOTECZencontrol : SOLNOTECBaseActions
 {
-    public const int defaultPort = 5108;
+    public const int defaultPort = ZencontrolFrame.cPort;
     private int _port = defaultPort;
     public int Port => _port;
 
@@ -147,7 +147,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
                 _command = new(addr, realport, false, false, true, true) { localPort = 0 };
                 _command.onDataBytes = receiveCommand;
                 _command.onException = commandFailed;
-                _eventListener = new(aj.jp(334037213), 6969, true, false, true, true) { multicastAllInterfaces = true };
+                _eventListener = new(aj.jp(334037213), ZencontrolFrame.cEventPort, true, false, true, true) { multicastAllInterfaces = true };
                 _eventListener.onDataBytes = receiveEvent;
                 _eventListener.onException = eventFailed;
                 applyConsole();
@@ -192,7 +192,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         byte status = reply.isAnswer && reply.Data.Length > 0 ? reply.Data[0] : (byte)0;
         // Bit 0 clear or bit 7 set queues a refresh. For example, 0x00 and 0x81 queue one and 0x01
         // does not.
-        if ((status & 1) == 0 || (status & 0x80) != 0) { onConsole?.Invoke(string.Format(aj.jp(334037478), status)); queueRefresh(); }
+        if ((status & ZencontrolFrame.mEnabled) == 0 || (status & ZencontrolFrame.mNoMulticast) != 0) { onConsole?.Invoke(string.Format(aj.jp(334037478), status)); queueRefresh(); }
     }
 
     private void markConnected()
@@ -264,7 +264,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         byte status = reply.Data[0];
         // Keeps bits 0x02 and 0x40 of the status and forces bit 0. For example, 0xC3 gives 0x43
         // and 0x00 gives 0x01.
-        byte arguments = (byte)((status & 0x42) | 0x01);
+        byte arguments = (byte)((status & (ZencontrolFrame.mFiltering | ZencontrolFrame.mUnicast)) | ZencontrolFrame.mEnabled);
         ZencontrolFrame? result = sendRequest(seq => ZencontrolFrame.setEventFlags(seq, arguments));
         onConsole?.Invoke(string.Format(aj.jp(334040929), status, arguments, result));
     }
@@ -290,7 +290,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
                 if (gear == null) continue;
                 uint features = gear.isAnswer ? ZencontrolFrame.gearType(gear.Data) : 0;
                 // Skips an address whose features are 0 or exactly 2.
-                if ((features & 0xFFFFFFFDu) == 0) continue;
+                if ((features & ~ZencontrolFrame.tEmergency) == 0) continue;
                 ZencontrolFrame? deviceLabel = sendRequest(seq => ZencontrolFrame.queryDeviceLabel(seq, address));
                 string name = deviceLabel != null && deviceLabel.isAnswer ? ZencontrolFrame.text(deviceLabel.Data) : string.Empty;
                 ZencontrolFrame? level = sendRequest(seq => ZencontrolFrame.queryLevel(seq, address));
@@ -323,7 +323,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     {
         onConsole?.Invoke(string.Format(aj.jp(334040114), reply));
         // Error codes 0xB0 and 4 are treated as another client owning the gateway.
-        return reply != null && reply.isError && (reply.ErrorCode == 0xB0 || reply.ErrorCode == 4);
+        return reply != null && reply.isError && (reply.ErrorCode == ZencontrolFrame.ePaidFeature || reply.ErrorCode == ZencontrolFrame.eUnknownCommand);
     }
 
     private bool checkRefused(ZencontrolFrame reply)
@@ -409,7 +409,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         System.Func<byte, byte[]> packet;
         if (fadeMs >= 0) packet = s => ZencontrolFrame.customFade(s, address, arc, fade);
         else if (arc > 0) packet = s => ZencontrolFrame.arcLevel(s, address, arc);
-        else packet = s => ZencontrolFrame.request(s, 169, address, 0, 0, 0);
+        else packet = s => ZencontrolFrame.request(s, ZencontrolFrame.cOff, address, 0, 0, 0);
         // The command queue holds 1000 actions. Past that, the level change is dropped with only a
         // console message.
         if (!_commands.TryEnqueue(() => execute(address, packet))) onConsole?.Invoke(string.Format(aj.jp(334040562), address));
@@ -478,7 +478,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             }
             // Only error 0xB3 retries, after 50, 100, 200 and then 400 ms. Any other result
             // returns at once.
-            if (reply == null || !reply.isError || reply.ErrorCode != 0xB3) return reply;
+            if (reply == null || !reply.isError || reply.ErrorCode != ZencontrolFrame.eQueueFull) return reply;
             Thread.Sleep(50 << retry);
         }
         return null;
@@ -517,10 +517,10 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         {
             // Only targets 0 to 63 with at least one data byte are handled.
             if (e.Target < 0 || e.Target > 63 || e.Data.Length == 0) return;
-            if (e.Type != 11 && e.Type != 3) return;
+            if (e.Type != ZencontrolFrame.evLevelV2 && e.Type != ZencontrolFrame.evLevel) return;
             // Type 11 with two or more bytes carries the level in the second byte. Otherwise it is
             // in the first.
-            byte level = e.Type == 11 && e.Data.Length >= 2 ? e.Data[1] : e.Data[0];
+            byte level = e.Type == ZencontrolFrame.evLevelV2 && e.Data.Length >= 2 ? e.Data[1] : e.Data[0];
             if (level <= 254) adg(e.Target, ZencontrolFrame.percent(level));
         }
         catch (ThreadAbortException) { }
