@@ -49,23 +49,23 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     public SOLNOTECZencontrol()
     {
         _events.onDequeued = handleEvent;
-        _commands.onDequeued = o => o();
-        _refreshQueue.onDequeued = o => o();
+        _commands.onDequeued = action => action();
+        _refreshQueue.onDequeued = action => action();
         _polling.onTimedout = pollStatus;
         _polling.onException = pollingFailed;
     }
 
     public string Label => _label;
 
-    private void setLabel(string b) => _label = b;
+    private void setLabel(string label) => _label = label;
     public string Version => _version;
 
-    private void setVersion(string b) => _version = b;
+    private void setVersion(string version) => _version = version;
 
     /// <summary>
-    /// Returns a copy sorted by Address, so callers can iterate it without holding _lightsLock.
+    /// Returns a copy sorted by GearAddress, so callers can iterate it without holding _lightsLock.
     /// </summary>
-    public List<ZencontrolLight> Lights { get { lock (_lightsLock) { return _lights.Values.OrderBy(b => b.GearAddress).ToList(); } } }
+    public List<ZencontrolLight> Lights { get { lock (_lightsLock) { return _lights.Values.OrderBy(light => light.GearAddress).ToList(); } } }
 
     public override void Dispose()
     {
@@ -76,7 +76,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         _polling.Dispose();
         lock (_linkLock) closeSockets();
         // Wakes every waiting sendRequest at once, so none waits out its 1500 ms timeout.
-        lock (_pending) foreach (Pending b in _pending.Values) b.Signal.Set();
+        lock (_pending) foreach (Pending pending in _pending.Values) pending.Signal.Set();
         _events.Dispose();
         _commands.Dispose();
         _refreshQueue.Dispose();
@@ -95,7 +95,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         console?.Invoke(aj.jp(334037159));
         lock (_consoleLock) { onConsole = console; applyConsole(); }
         // Lights get the console whatever the testing flag is.
-        foreach (ZencontrolLight b in Lights) b.onConsole = console;
+        foreach (ZencontrolLight light in Lights) light.onConsole = console;
     }
 
     private void applyConsole()
@@ -103,10 +103,10 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(string.Format(aj.jp(334037126), _testing));
         lock (_consoleLock)
         {
-            System.Action<string>? b = _testing ? onConsole : null;
-            if (_command != null) _command.onConsole = b;
-            if (_eventListener != null) _eventListener.onConsole = b;
-            _polling.onConsole = b;
+            System.Action<string>? console = _testing ? onConsole : null;
+            if (_command != null) _command.onConsole = console;
+            if (_eventListener != null) _eventListener.onConsole = console;
+            _polling.onConsole = console;
         }
     }
 
@@ -221,7 +221,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(string.Format(aj.jp(334040677), _connected));
         if (_connected) queueRefresh();
     }
-	private void runRefresh(int generation)
+    private void runRefresh(int generation)
     {
         onConsole?.Invoke(string.Format(aj.jp(334040643), generation));
         try
@@ -390,7 +390,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         // Removed before the query, so a request made during it queues a fresh read.
         lock (_levelReads) _levelReads.Remove(address);
         ZencontrolFrame? reply = sendRequest(seq => ZencontrolFrame.queryLevel(seq, address));
-        if (reply != null && reply.isAnswer && reply.Data.Length > 0 && reply.Data[0] <= 254) adg(address, ZencontrolFrame.percent(reply.Data[0]));
+        if (reply != null && reply.isAnswer && reply.Data.Length > 0 && reply.Data[0] <= 254) applyLevel(address, ZencontrolFrame.percent(reply.Data[0]));
     }
 
     private void markDisconnected()
@@ -421,12 +421,12 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         _commands.TryEnqueue(() => execute(address, s => ZencontrolFrame.request(s, code, address, d0, d1, d2)));
     }
 
-    private void execute(int address, System.Func<byte, byte[]> gb)
+    private void execute(int address, System.Func<byte, byte[]> build)
     {
         onConsole?.Invoke(string.Format(aj.jp(334039656), address));
         // Checked when the action runs, so commands queued before a disconnect are discarded.
         if (!_connected || _disposed) return;
-        ZencontrolFrame? reply = sendRequest(gb);
+        ZencontrolFrame? reply = sendRequest(build);
         onConsole?.Invoke(string.Format(aj.jp(334039621), address, reply));
         if (reply != null && reply.isError) onError?.Invoke(string.Format(aj.jp(334039741), address, reply.ErrorCode));
     }
@@ -434,7 +434,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     /// <summary>
     /// Sends one bounded command request and waits only for the matching sequence number.
     /// </summary>
-    private ZencontrolFrame? sendRequest(System.Func<byte, byte[]> gb)
+    private ZencontrolFrame? sendRequest(System.Func<byte, byte[]> build)
     {
         onConsole?.Invoke(aj.jp(334039795));
         for (int retry = 0; retry < 4; retry++)
@@ -453,12 +453,12 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             {
                 // The byte wraps from 255 to 0. Every retry takes a new sequence number, so a late
                 // reply to an earlier try is ignored.
-                seq = (byte)_sequence++; _pending[seq] = wait;
+                seq = _sequence++; _pending[seq] = wait;
             }
             ZencontrolFrame? reply = null;
             try
             {
-                byte[] frame = gb(seq);
+                byte[] frame = build(seq);
                 onConsole?.Invoke(aj.jp(334039764) + ZencontrolFrame.hex(frame));
                 for (int attempt = 0; attempt < 2 && !_disposed; attempt++)
                 {
@@ -473,7 +473,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             {
                 // Removes the entry only if it is still this wait, because a wrapped sequence
                 // number may key a newer request.
-                lock (_pending) { if (_pending.TryGetValue(seq, out Pending o) && ReferenceEquals(o, wait)) _pending.Remove(seq); }
+                lock (_pending) { if (_pending.TryGetValue(seq, out Pending current) && ReferenceEquals(current, wait)) _pending.Remove(seq); }
                 wait.Signal.Close();
             }
             // Only error 0xB3 retries, after 50, 100, 200 and then 400 ms. Any other result
@@ -494,9 +494,9 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         if (reply == null || reply.isEvent) return;
         lock (_pending)
         {
-            if (!_pending.TryGetValue(reply.Seq, out Pending o)) return;
-            o.Reply = reply;
-            try { o.Signal.Set(); } catch (System.ObjectDisposedException) { }
+            if (!_pending.TryGetValue(reply.Seq, out Pending pending)) return;
+            pending.Reply = reply;
+            try { pending.Signal.Set(); } catch (System.ObjectDisposedException) { }
         }
     }
 
@@ -521,7 +521,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             // Type 11 with two or more bytes carries the level in the second byte. Otherwise it is
             // in the first.
             byte level = e.Type == ZencontrolFrame.evLevelV2 && e.Data.Length >= 2 ? e.Data[1] : e.Data[0];
-            if (level <= 254) adg(e.Target, ZencontrolFrame.percent(level));
+            if (level <= 254) applyLevel(e.Target, ZencontrolFrame.percent(level));
         }
         catch (ThreadAbortException) { }
         catch (System.Exception er) { onException?.Invoke(aj.jp(334039994), er); }
@@ -530,7 +530,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
     /// <summary>
     /// Applies a level to a known light. Unknown addresses are ignored.
     /// </summary>
-    internal void adg(int address, int percent)
+    internal void applyLevel(int address, int percent)
     {
         onConsole?.Invoke(string.Format(aj.jp(334039964), address, percent));
         ZencontrolLight light;

@@ -123,14 +123,14 @@ namespace SOLNOTEC.Device.Zencontrol
 
         // Drive toward one level (percent) with one fade, in ms - 0 = immediate.
         // Relays switch without a fade.
-        private void driveTo(int arc, long fadeMs)
+        private void driveTo(int percent, long fadeMs)
         {
-            onConsole?.Invoke(string.Format("[Light] driveTo() ID={0} GearAddress={1} percent={2} fadeMs={3}", ID, GearAddress, arc, fadeMs));
+            onConsole?.Invoke(string.Format("[Light] driveTo() ID={0} GearAddress={1} percent={2} fadeMs={3}", ID, GearAddress, percent, fadeMs));
 
-            var level = isRelay ? (arc > 0 ? 100 : 0) : arc;
+            var level = isRelay ? (percent > 0 ? 100 : 0) : percent;
             driver.setLevel(GearAddress, level, isRelay ? -1 : fadeMs);
 
-            if (isAvailable) driver.adg(GearAddress, level);
+            if (isAvailable) driver.applyLevel(GearAddress, level);
 
         }
     }
