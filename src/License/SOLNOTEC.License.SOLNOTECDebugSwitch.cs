@@ -150,7 +150,7 @@ namespace SOLNOTEC.License
             onException?.Invoke(module, err);
         }
 
-        private void flagChanged(bool msg)
+        private void flagChanged(bool isSet)
         {
             update();
         }

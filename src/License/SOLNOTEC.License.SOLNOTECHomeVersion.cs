@@ -52,30 +52,30 @@ namespace SOLNOTEC.License
             onConsole?.Invoke($"[CHAR]   SOLNOTECHomeVersion.ask() it issue={attempts}");
             try
             {
-                var b = "";
-                var answered = CrestronConsole.SendControlSystemCommand("Version", ref b);
-                var a = findVersion(b);
-                onConsole?.Invoke($"[CHAR]   SOLNOTECHomeVersion.ask() done answered={answered} matched={a.Success}");
-                if (!a.Success) return;
+                var answer = "";
+                var answered = CrestronConsole.SendControlSystemCommand("Version", ref answer);
+                var match = findVersion(answer);
+                onConsole?.Invoke($"[CHAR]   SOLNOTECHomeVersion.ask() done answered={answered} matched={match.Success}");
+                if (!match.Success) return;
 
-                major = int.Parse(a.Groups[2].Value);
-                minor = int.Parse(a.Groups[3].Value);
-                versionText = a.Groups[1].Value;
+                major = int.Parse(match.Groups[2].Value);
+                minor = int.Parse(match.Groups[3].Value);
+                versionText = match.Groups[1].Value;
             }
             catch (Exception err) { onException?.Invoke("CrestronConsole.Version", err); }
         }
 
         // Looks for the version after each name in turn; the first match wins.
-        private static Match findVersion(string b)
+        private static Match findVersion(string answer)
         {
             onConsole?.Invoke("[CHAR]   SOLNOTECHomeVersion.adw()");
-            var h = Match.Empty;
-            foreach (var cmd in new[] { "Home", "SOLNOTECHome" })
+            var match = Match.Empty;
+            foreach (var name in new[] { "Home", "SOLNOTECHome" })
             {
-                h = Regex.Match(b ?? "", Regex.Escape(cmd) + @"[^\d]*((\d+)[.,](\d+)[.,\d]*)");
-                if (h.Success) break;
+                match = Regex.Match(answer ?? "", Regex.Escape(name) + @"[^\d]*((\d+)[.,](\d+)[.,\d]*)");
+                if (match.Success) break;
             }
-            return h;
+            return match;
         }
     }
 }
