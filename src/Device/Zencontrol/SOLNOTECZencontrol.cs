@@ -157,7 +157,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
             }
             // Sent after _linkLock is released. One request can wait up to 4 retries × 2 sends ×
             // 1500 ms, and holding the lock that long would block other callers.
-            ZencontrolFrame? reply = sendRequest(ZencontrolFrame.connect);
+            ZencontrolFrame? reply = sendRequest(ZencontrolFrame.queryVersion);
             onConsole?.Invoke(string.Format(aj.jp(334037289), reply != null));
             if (reply == null) return false;
             _refused = isRefused(reply);
@@ -182,7 +182,7 @@ public class SOLNOTECZencontrol : SOLNOTECBaseActions
         onConsole?.Invoke(string.Format(aj.jp(334037316), _connected));
         if (_disposed || _command == null) return;
         int generation = Volatile.Read(ref _generation);
-        ZencontrolFrame? reply = sendRequest(ZencontrolFrame.status);
+        ZencontrolFrame? reply = sendRequest(ZencontrolFrame.queryEventState);
         // A reply from before a Link call is dropped, so it can't mark the new link connected or
         // disconnected.
         if (_disposed || generation != Volatile.Read(ref _generation)) return;

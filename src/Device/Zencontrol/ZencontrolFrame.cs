@@ -160,11 +160,7 @@ namespace SOLNOTEC.Device.Zencontrol
         }
 
         // Requests the driver sends while it links, discovers and polls.
-        public static byte[] connect(byte seq) { return request(seq, cVersion); }
-
         public static byte[] queryVersion(byte seq) { return request(seq, cVersion); }
-
-        public static byte[] status(byte seq) { return request(seq, cEventState); }
 
         public static byte[] queryEventState(byte seq) { return request(seq, cEventState); }
 
